@@ -17,7 +17,7 @@ class Program
 
     static async Task Main()
     {
-        string zipUrl = "https://files.example/StellarV3.0.0.zip";
+        string zipUrl = Environment.GetEnvironmentVariable("ZIP_URL") ?? "https://files.example/StellarV3.0.0.zip";
 
         string desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
 
