@@ -38,7 +38,17 @@ class Program
             }
 
             Console.WriteLine("Extracting...");
-            ZipFile.ExtractToDirectory(zipPath, extractPath);
+            using (ZipArchive archive = ZipFile.OpenRead(zipPath))
+            {
+                foreach (ZipArchiveEntry entry in archive.Entries)
+                {
+                    string entryPath = Path.GetFullPath(Path.Combine(extractPath, entry.FullName));
+                    if (!entryPath.StartsWith(Path.GetFullPath(extractPath) + Path.DirectorySeparatorChar))
+                        throw new IOException("Zip entry outside the folder: " + entry.FullName);
+                    Directory.CreateDirectory(Path.GetDirectoryName(entryPath));
+                    if (entry.Name != "") entry.ExtractToFile(entryPath, true);
+                }
+            }
 
             Console.WriteLine("Cleaning up ZIP...");
             File.Delete(zipPath);
@@ -92,7 +102,7 @@ class Program
                 if (key != null)
                 {
                     var names = key.GetValueNames();
-                    if (!names.Contains(fontFileName))
+                    if (!names.Contains(Path.GetFileNameWithoutExtension(fontFileName)))
                     {
                         key.SetValue(Path.GetFileNameWithoutExtension(fontFileName),
                                     fontFileName,
